@@ -205,9 +205,10 @@ namespace MagHubClient
                 {
                     //trigger for all resources closed / stream returned
                     var connectionClosedTcs = new TaskCompletionSource<object>();
-                    // Close cancels the token, which also releases the wait on this source, so the
-                    // maintainer cannot stay blocked on a connection that never reports Closed.
-                    _cancelToken.Token.Register(() => connectionClosedTcs.TrySetResult(null));
+                    // Close cancels the token, which also releases the wait on the current source, so
+                    // the maintainer cannot stay blocked on a connection that never reports Closed.
+                    // The registration ends with the pass.
+                    using var closedRegistration = _cancelToken.Token.Register(() => connectionClosedTcs.TrySetResult(null));
 
                     // Clearing the field first forces the inner loop to build a fresh connection
                     // on every pass.
@@ -222,9 +223,10 @@ namespace MagHubClient
     
                             connection.ContextException += Connection_ContextException;
                             // This handler is attached before Connect, so a close at any later
-                            // point wakes the wait below. A new source is made per pass, so an old
-                            // connection closing late cannot release a newer wait.
-                            connection.Closed += s => connectionClosedTcs.TrySetResult(null);
+                            // point wakes the wait below. A new source is made per attempt, so a
+                            // failed attempt's connection that closed cannot release a newer wait.
+                            var attemptClosedTcs = connectionClosedTcs = new TaskCompletionSource<object>();
+                            connection.Closed += s => attemptClosedTcs.TrySetResult(null);
 
                             await connection.Connect(HubEndPoint, WebSocketFactory);
 
@@ -253,7 +255,7 @@ namespace MagHubClient
                             LastConnectionErrorMessage = ex.Message;
 
                             // A NotEntitled rejection cancels the client token. That stops all
-                            // further reconnects and makes later Close calls do nothing.
+                            // further reconnects.
                             if (ex.Reason != StreamConnectionResult.ResourceLimitExceeded &&
                                 ex.Reason == StreamConnectionResult.NotEntitled)
                             {
@@ -298,7 +300,8 @@ namespace MagHubClient
 
         public void SendClientDetails()
         {
-            // Requires the getter passed to the constructor; its default is null.
+            // Without the getter passed to the constructor (its default is null) there is nothing to send.
+            if (_clientDetailsGetter == null) return;
             var details = _clientDetailsGetter.Invoke();
 
             var msg = new ClientDetailsMessage
@@ -540,7 +543,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "DeleteMagneto", ("magnetoUniqueID", magnetoUniqueID));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             // An unsuccessful result is thrown with the deleted id attached to the exception data.
@@ -584,7 +587,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "ForceReconnect", ("sentinelUniqueID", sentinelUniqueID));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             var result = JsonConvert.DeserializeAnonymousType(await res.Content.ReadAsStringAsync(), new { success = true, message = "" });
@@ -601,7 +604,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "UpdateSentinelName", ("sentinelUniqueID", sentinelUniqueID), ("newName", newName));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             var result = JsonConvert.DeserializeAnonymousType(await res.Content.ReadAsStringAsync(), new { success = true, message = "" });
@@ -618,7 +621,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "SendMagicLink", ("sentinelUniqueID", sentinelUniqueID), ("destinationEmail", destinationEmail));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             // Server-side failures are returned in the tuple rather than thrown; HTTP errors still
@@ -631,7 +634,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "GetAutoSentinelConfigLink");
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             var result = JsonConvert.DeserializeAnonymousType(await res.Content.ReadAsStringAsync(), new { success = false, message = (string)null, shortenedUrl = (string)null, magnetoUniqueID = (string)null });
@@ -644,7 +647,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "GetSentinelMagicLink", ("sentinelUniqueID", sentinelUniqueID));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             var result = JsonConvert.DeserializeAnonymousType(await res.Content.ReadAsStringAsync(), new { success = false, message = (string)null});
@@ -655,7 +658,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "SendSentinelAutoConfigLink", ("destinationEmail", destinationEmail));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             var result = JsonConvert.DeserializeAnonymousType(await res.Content.ReadAsStringAsync(), new { success = false, message = (string) null });
@@ -683,7 +686,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "ValidateCredentials");
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             var result = JsonConvert.DeserializeAnonymousType(await res.Content.ReadAsStringAsync(), new
@@ -724,7 +727,7 @@ namespace MagHubClient
         {
             Uri uri = MagHubShared.ApiUriBuilder.CreateMagnetoApiUri(HubEndPoint, MagnetoUniqueID, MagnetoKey, _machineID, "GetSentinelConfigLinkID", ("sentinelUniqueID", sentinelUniqueID));
 
-            var res = await _httpClient.GetAsync(uri);
+            using var res = await _httpClient.GetAsync(uri);
             res.EnsureSuccessStatusCode();
 
             // The raw response body is returned as is, with no JSON parsing.
@@ -756,8 +759,9 @@ namespace MagHubClient
 
         public void Close()
         {
-            // Close runs once; later calls do nothing because the token is already cancelled.
-            if (!_cancelToken.IsCancellationRequested)
+            // Close runs once, also after a NotEntitled rejection cancelled the token; later calls
+            // do nothing because the stream subscriptions are already disposed.
+            if (!_reactiveStreamDisposables.IsDisposed)
             {
                 try
                 {

@@ -70,10 +70,10 @@ namespace MagHubClient.Tests
             await _app.DisposeAsync();
         }
 
-        protected MagnetoClient NewClient(string uniqueID = "M1", string key = "K1")
+        protected MagnetoClient NewClient(string uniqueID = "M1", string key = "K1", bool withClientDetails = true)
         {
             var client = new MagnetoClient(new MagHubConfigUrl($"http://127.0.0.1:{_port}/?uniqueID={uniqueID}&key={key}"),
-                "machine-1", "1.0", 0, id => States, () => Info);
+                "machine-1", "1.0", 0, id => States, withClientDetails ? () => Info : null);
             client.ContextException += (ex, silent) => Errors.Enqueue((ex, silent));
             _clients.Add(client);
             return client;

@@ -5,6 +5,7 @@ using MagHubShared.SessionSyncState;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Net.WebSockets;
 using System.Reactive.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -103,6 +104,24 @@ namespace MagHubClient.Tests
             await Eventually(() => established == 1, 20);
             Assert.Equal(2, Got<RegisteredSessionsMessage>().Length);
             Assert.Equal(4, Got<SyncSessionRequestMessage>().Length);
+
+            // An attempt that fails after its stream closed is retried, and the stream of the retry is kept.
+            var retried = NewClient("M2", "K2");
+            ClientWebSocket socket = null;
+            retried.WebSocketFactory = () => socket = new ClientWebSocket();
+            var syncs = 0;
+            retried.ConnectionChanged += state =>
+            {
+                if (state == MagHubClientConnectionState.SyncingData && Interlocked.Increment(ref syncs) == 1)
+                {
+                    socket.Abort();
+                    throw new Exception("sync failed");
+                }
+            };
+            await Connect(retried);
+            await Task.Delay(3000);
+            Assert.True(retried.IsConnected);
+            Assert.Equal(2, syncs);
         }
 
         [Fact]
@@ -167,6 +186,11 @@ namespace MagHubClient.Tests
             Assert.Equal(ClientPlatform.Mac, details.Platform);
             Assert.Equal("renamed-box", details.MachineName);
             Assert.Equal("M1", details.UniqueID);
+
+            var withoutDetails = await Connect(NewClient("M2", "K2", withClientDetails: false));
+            withoutDetails.SendClientDetails();
+            Assert.Empty(Got<ClientDetailsMessage>("M2"));
+            Assert.Empty(Errors);
         }
 
         [Fact]
