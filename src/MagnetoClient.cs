@@ -39,11 +39,11 @@ namespace MagHubClient
         private readonly long _lastMsgReceivedID;
         private readonly string _machineID;
         private readonly string _versionString;
-  			/// <summary>
-  			/// The bool is the "silent" flag. The maintainer and the ack timer pass true;
-  			/// per-session sync failures and connection errors pass false.
-  			/// </summary>
-  			public Action<Exception, bool> ContextException;
+        /// <summary>
+        /// The bool is the "silent" flag. The maintainer and the ack timer pass true;
+        /// per-session sync failures and connection errors pass false.
+        /// </summary>
+        public Action<Exception, bool> ContextException;
         private MagHubClientConnectionState _connectionState;
 
         public readonly IConnectableObservable<object> MessageInboxObservable;
@@ -351,8 +351,8 @@ namespace MagHubClient
                     // An empty set sends no ack.
                     if (syncStates.Any())
                     {
-                    	connection.SendMessage(ack);
-					}
+                        connection.SendMessage(ack);
+                    }
                 }
                 catch (Exception ex)
                 {
