@@ -308,7 +308,7 @@ namespace MagHubClient
             {
                 Timestamp = DateTime.Now,
                 UniqueID = MagnetoUniqueID,
-                Platform = (MagHubShared.Messaging.Messages.HubMessages.ClientPlatform) ((byte) details.Platform),
+                Platform = details.Platform,
                 ServiceRunning = details.ServiceRunning,
                 Version = details.Version,
                 MachineID = details.MachineID,
