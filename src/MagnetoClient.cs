@@ -443,13 +443,12 @@ namespace MagHubClient
             };
             
             try {
-                var getChanges = SendMessageWithExpectedResponse<SessionSyncCompletedMessage>(syncCancelToken.Token,
+                var syncCompleted = await SendMessageWithExpectedResponse<SessionSyncCompletedMessage>(syncCancelToken.Token,
                     toSend, res => res.SessionID == magnetoSessionSyncState.SessionID && res.SyncRequestID == syncRequestId);
-                await getChanges;
-                if (!getChanges.Result.Successful) {
+                if (!syncCompleted.Successful) {
                     ContextException?.Invoke(
                         new Exception(
-                            $"Error while syncing CloudConnect session {magnetoSessionSyncState.SessionID}. Server message: {getChanges.Result.ErrorMessage}"),
+                            $"Error while syncing CloudConnect session {magnetoSessionSyncState.SessionID}. Server message: {syncCompleted.ErrorMessage}"),
                         false);
                 }
             } catch (Exception ex) when (!(ex is OperationCanceledException)) {
